@@ -43,7 +43,7 @@ public sealed class PipeServer
                 PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or PlatformNotSupportedException)
         {
             _logger.LogWarning("PipeSecurity failed, falling back to default ACL (dev mode)");
             return new NamedPipeServerStream("DesignTimeTracker",
