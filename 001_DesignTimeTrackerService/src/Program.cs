@@ -1,5 +1,6 @@
 using DesignTimeTracker.Service.Data;
 using DesignTimeTracker.Service.Ipc;
+using DesignTimeTracker.Service.Sync;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -30,6 +31,8 @@ public static class Program
         builder.Services.AddSingleton<LocalBuffer>();
         builder.Services.AddSingleton<PipeServer>();
         builder.Services.AddHostedService<PipeWorker>();
+        builder.Services.AddSingleton<HttpClient>();
+        builder.Services.AddHostedService<EventSyncWorker>();
 
         var host = builder.Build();
         host.Services.GetRequiredService<LocalBuffer>().Initialize();
