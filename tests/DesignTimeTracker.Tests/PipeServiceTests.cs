@@ -24,7 +24,8 @@ public class PipeServiceTests
     internal static void DeleteBuffer()
     {
         SqliteConnection.ClearAllPools();
-        File.Delete(DbPath);
+        if (File.Exists(DbPath))
+            File.Delete(DbPath);
     }
 
     internal static async Task WaitUntil(Func<bool> condition)
