@@ -12,6 +12,9 @@ public sealed class LocalBuffer : IDisposable
     private readonly string _dbPath;
     private readonly ILogger<LocalBuffer> _logger;
     private SqliteConnection? _connection;
+    // The one connection is shared by every pipe client and the sync worker, and is not
+    // thread-safe, so each method holds this lock while it uses it.
+    private readonly Lock _lock = new();
 
     public LocalBuffer(ILogger<LocalBuffer> logger)
     {
@@ -73,6 +76,7 @@ public sealed class LocalBuffer : IDisposable
 
     public void InsertEvent(int sessionId, string userName, DesignTimeTracker.Contracts.Messages.TrackingEventMessage msg)
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return;
 
@@ -123,6 +127,7 @@ public sealed class LocalBuffer : IDisposable
 
     public void RegisterAgent(DesignTimeTracker.Contracts.Messages.AgentRegistrationMessage msg)
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return;
 
@@ -143,6 +148,7 @@ public sealed class LocalBuffer : IDisposable
 
     public void UpdateHeartbeat(int sessionId)
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return;
 
@@ -159,6 +165,7 @@ public sealed class LocalBuffer : IDisposable
 
     public void DisconnectAgent(int sessionId)
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return;
 
@@ -175,6 +182,7 @@ public sealed class LocalBuffer : IDisposable
 
     public int GetPendingEventCount()
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return 0;
 
@@ -185,6 +193,7 @@ public sealed class LocalBuffer : IDisposable
 
     public List<BufferedEventRecord> GetPendingEvents(int batchSize)
     {
+        using var scope = _lock.EnterScope();
         var results = new List<BufferedEventRecord>();
         if (_connection is null)
             return results;
@@ -230,6 +239,7 @@ public sealed class LocalBuffer : IDisposable
     /// </summary>
     public void MarkEventsSynced(IReadOnlyList<long> ids)
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null || ids.Count == 0)
             return;
 
@@ -250,6 +260,7 @@ public sealed class LocalBuffer : IDisposable
 
     public void PurgeOldSyncedEvents(int keepDays = 7)
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return;
 
@@ -270,6 +281,7 @@ public sealed class LocalBuffer : IDisposable
     /// </summary>
     public string? GetActiveUserName()
     {
+        using var scope = _lock.EnterScope();
         if (_connection is null)
             return null;
 
@@ -286,6 +298,7 @@ public sealed class LocalBuffer : IDisposable
 
     public void Dispose()
     {
+        using var scope = _lock.EnterScope();
         _connection?.Dispose();
     }
 }
