@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using NXOpen;
 using NXOpen.Assemblies;
@@ -158,8 +159,9 @@ public class NxBridge
 
             var sb = new StringBuilder();
             sb.AppendLine("{");
-            // Local time without an offset, second precision.
-            sb.AppendLine("  \"timestamp\": \"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\",");
+            // Local time without an offset, second precision; the invariant culture keeps the
+            // colons and the Gregorian year whatever the session's culture.
+            sb.AppendLine("  \"timestamp\": \"" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "\",");
             sb.AppendLine("  \"active_part\": \"" + EscapeJson(workPartName) + "\",");
             sb.AppendLine("  \"active_part_path\": \"" + EscapeJson(workPartPath) + "\",");
             sb.AppendLine("  \"project\": \"" + EscapeJson(project) + "\",");
