@@ -1,3 +1,4 @@
+using DesignTimeTracker.Contracts.Messages;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
@@ -74,7 +75,7 @@ public sealed class LocalBuffer : IDisposable
         _logger.LogInformation("SQLite buffer initialized: {Path}", _dbPath);
     }
 
-    public void InsertEvent(int sessionId, string userName, DesignTimeTracker.Contracts.Messages.TrackingEventMessage msg)
+    public void InsertEvent(int sessionId, string userName, TrackingEventMessage msg)
     {
         using var scope = _lock.EnterScope();
         if (_connection is null)
@@ -82,7 +83,7 @@ public sealed class LocalBuffer : IDisposable
 
         // Replace previous accumulated time for this document (app crash recovery).
         // If the agent restarted before syncing, delete the old accumulated event so only the new one remains.
-        if (msg.EventType == Contracts.Messages.TrackingEventType.AccumulatedTimeUpdate)
+        if (msg.EventType == TrackingEventType.AccumulatedTimeUpdate)
         {
             // Only unsynced rows are removed, so accumulated time already handed to the server is
             // never taken back; 6 must match AccumulatedTimeUpdate's enum value.
@@ -125,7 +126,7 @@ public sealed class LocalBuffer : IDisposable
         cmd.ExecuteNonQuery();
     }
 
-    public void RegisterAgent(DesignTimeTracker.Contracts.Messages.AgentRegistrationMessage msg)
+    public void RegisterAgent(AgentRegistrationMessage msg)
     {
         using var scope = _lock.EnterScope();
         if (_connection is null)
