@@ -146,13 +146,13 @@ public class NxBridge
             }
             catch { }
 
-            var items = new List<string>();
+            var components = new List<string>();
             try
             {
                 Part displayPart = theSession.Parts.Display;
                 if (displayPart != null && displayPart.ComponentAssembly != null && displayPart.ComponentAssembly.RootComponent != null)
                 {
-                    CollectAllComponents(displayPart.ComponentAssembly.RootComponent, items);
+                    CollectAllComponents(displayPart.ComponentAssembly.RootComponent, components);
                 }
             }
             catch { }
@@ -177,10 +177,10 @@ public class NxBridge
             sb.AppendLine("],");
 
             sb.Append("  \"components\": [");
-            for (int i = 0; i < items.Count; i++)
+            for (int i = 0; i < components.Count; i++)
             {
                 if (i > 0) sb.Append(", ");
-                sb.Append("\"" + EscapeJson(items[i]) + "\"");
+                sb.Append("\"" + EscapeJson(components[i]) + "\"");
             }
             sb.AppendLine("],");
 
